@@ -1,0 +1,42 @@
+using System;
+
+namespace CppMathLibrary {
+    public class mwsvd : SMath.Manager.IFunction, IDisposable {
+        SMath.Manager.Term info;
+        /// <summary>
+        /// Accepted argument counts; the single entry 1 matches the one matrix ArgumentInfo
+        /// declared in GetTermInfo.
+        /// </summary>
+        public static int[] Arguments = { 1 };
+
+        void afs() { }
+        public virtual SMath.Manager.Term Info { get { return info; } }
+        void aft() { }
+
+        public mwsvd(int childCount) {
+            // childCount is passed through unchecked as the term's argument count.
+            info = new SMath.Manager.Term("mwsvd", SMath.Manager.TermType.Function, childCount);
+        }
+
+        public virtual SMath.Manager.TermInfo GetTermInfo(string lang) {
+            String description = "singular value decomposition.";
+            SMath.Manager.ArgumentInfo[] argDescr = { new SMath.Manager.ArgumentInfo(
+SMath.Manager.ArgumentSections.Matrix) };
+            return new SMath.Manager.TermInfo(info.Text, info.Type, description,
+                SMath.Manager.FunctionSections.None, true, argDescr);
+        }
+        /// <summary>
+        /// Reports success without assigning result, so result keeps whatever the caller passed in.
+        /// </summary>
+        public virtual bool ExpressionEvaluation(SMath.Manager.Term root, SMath.Manager.Term[][] args, ref SMath.Math.Store context, ref SMath.Manager.Term[] result) {
+            return true;
+        }
+        protected virtual void Dispose(bool disposing) {
+        }
+
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

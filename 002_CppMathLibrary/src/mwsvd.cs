@@ -1,7 +1,9 @@
 using System;
+using MathNet.Numerics.LinearAlgebra;
+using SMath.Math.Numeric;
 
 namespace CppMathLibrary {
-    public class mwsvd : SMath.Manager.IFunction, IDisposable {
+    public class mwsvd : IFunction, IDisposable {
         SMath.Manager.Term info;
         /// <summary>
         /// Accepted argument counts; the single entry 1 matches the one matrix ArgumentInfo
@@ -29,6 +31,22 @@ SMath.Manager.ArgumentSections.Matrix) };
         /// Reports success without assigning result, so result keeps whatever the caller passed in.
         /// </summary>
         public virtual bool ExpressionEvaluation(SMath.Manager.Term root, SMath.Manager.Term[][] args, ref SMath.Math.Store context, ref SMath.Manager.Term[] result) {
+            return true;
+        }
+        /// <summary>
+        /// Singular values of the matrix argument, in descending order, as a column matrix.
+        /// </summary>
+        public virtual bool NumericEvaluation(SMath.Manager.Term value, TNumber[] args, ref TNumber result) {
+            TNumber[,] unit = ((TMatrix)args[0].obj).unit;
+            double[,] a = new double[unit.GetLength(0), unit.GetLength(1)];
+            for (int i = 0; i < a.GetLength(0); i++)
+                for (int j = 0; j < a.GetLength(1); j++)
+                    a[i, j] = (double)unit[i, j].obj;
+            Vector<double> s = Matrix<double>.Build.DenseOfArray(a).Svd(false).S;
+            TNumber[,] column = new TNumber[s.Count, 1];
+            for (int i = 0; i < s.Count; i++)
+                column[i, 0] = new TNumber(s[i]);
+            result = new TMatrix(column);
             return true;
         }
         protected virtual void Dispose(bool disposing) {

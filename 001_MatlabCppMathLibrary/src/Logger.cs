@@ -65,7 +65,7 @@ namespace MatlabCppMathLibrary
             {
 				using (StreamWriter streamWriter = File.AppendText(LogFile))
                 {
-					streamWriter.WriteLine(string.Format("{0} {1} [ERROR] {2}{3}", new object[]
+					streamWriter.Write(string.Format("{0} {1} [ERROR] {2}{3}", new object[]
 					{
 						DateTime.Now.ToShortDateString(),
 						DateTime.Now.ToLongTimeString(),

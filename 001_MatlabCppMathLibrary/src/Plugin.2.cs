@@ -125,27 +125,31 @@ namespace MatlabCppMathLibrary
 					}
 					else if (IsFile)
 					{
-						// Existing files are kept untouched, which also means a partially written
-						// file from an earlier failure is never replaced.
+						// Existing files are kept untouched; a file that failed part way is deleted
+						// below, so a later start writes it again.
 						if (File.Exists(Name)) continue;
 
 						int size = 2048;
 						byte[] data = new byte[2048];
 
-						var FileStream = File.Create(Name);
-
-						// Read returns 0 at the end of the entry; writing zero bytes then is
-						// harmless, so the loop copies the whole entry.
-						do
+						using (var FileStream = File.Create(Name))
 						{
-							size = (int)TypeZipInputStream.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, oZipInputStream, new object[] { data, 0, data.Length });
-							FileStream.Write(data, 0, size);
+							// Read returns 0 at the end of the entry; writing zero bytes then is
+							// harmless, so the loop copies the whole entry.
+							do
+							{
+								size = (int)TypeZipInputStream.InvokeMember("Read", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, oZipInputStream, new object[] { data, 0, data.Length });
+								FileStream.Write(data, 0, size);
+							}
+							while (size > 0);
+							FileStream.Close();
 						}
-						while (size > 0);
-						FileStream.Close();
 					}
 				}
-				catch { }
+				catch
+				{
+					if (IsFile && File.Exists(Name)) File.Delete(Name);
+				}
 			}
 
 			TypeZipInputStream.InvokeMember("Close", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, oZipInputStream, null);

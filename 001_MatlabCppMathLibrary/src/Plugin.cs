@@ -88,7 +88,8 @@ namespace MatlabCppMathLibrary
 		/// <summary>
 		/// SharpZipLib is loaded from embedded bytes at run time, so its types are reached only
 		/// through reflection. Entries already on disk are skipped rather than overwritten. A
-		/// failure on one entry is swallowed and extraction goes on with the next.
+		/// failure on one entry is swallowed and extraction goes on with the next; a file that
+		/// failed part way is deleted, so the next start writes it again.
 		/// </summary>
 		public static void Unzip(byte[] ByteArray, string DestPath)
 		{
@@ -131,31 +132,38 @@ namespace MatlabCppMathLibrary
 							{
 								int num = 2048;
 								byte[] array = new byte[2048];
-								FileStream fileStream = File.Create(text);
-                                do
-                                {
-									Type type4 = type;
-									string name = "Read";
-									BindingFlags invokeAttr = BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod;
-									object obj3 = obj;
-									object[] args = new object[]
+								using (FileStream fileStream = File.Create(text))
+								{
+									do
 									{
-										array,
-										0, // SrcOffset
-										array.Length // SrcLength
-									};
-									// Read returns 0 at the end of the current entry, which ends
-									// the loop. Writing that final 0-byte chunk does nothing.
-									num = (int)type4.InvokeMember(name, invokeAttr, null, obj3, args);
-									fileStream.Write(array, 0, num);
+										Type type4 = type;
+										string name = "Read";
+										BindingFlags invokeAttr = BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod;
+										object obj3 = obj;
+										object[] args = new object[]
+										{
+											array,
+											0, // SrcOffset
+											array.Length // SrcLength
+										};
+										// Read returns 0 at the end of the current entry, which ends
+										// the loop. Writing that final 0-byte chunk does nothing.
+										num = (int)type4.InvokeMember(name, invokeAttr, null, obj3, args);
+										fileStream.Write(array, 0, num);
+									}
+									while (num > 0);
+									fileStream.Close();
 								}
-								while (num > 0);
-								fileStream.Close();
 							}
                         }
 					}
 					catch
 					{
+						// A file that failed part way would be skipped as existing on every later start.
+						if (flag && File.Exists(text))
+						{
+							File.Delete(text);
+						}
 					}
 				}
 			}

@@ -94,64 +94,53 @@ namespace MatlabCppMathLibrary
 		public static void Unzip(byte[] ByteArray, string DestPath)
 		{
 			Assembly assembly = Assembly.Load(Resources.SharpZipLib);
-			Type type = assembly.GetType("ICSharpCode.SharpZipLib.Zip.ZipInputStream");
-			Type type2 = type;
-			object obj = Activator.CreateInstance(type2, new object[]
+			Type zipInputStreamType = assembly.GetType("ICSharpCode.SharpZipLib.Zip.ZipInputStream");
+			object zipInputStream = Activator.CreateInstance(zipInputStreamType, new object[]
 			{
 				new MemoryStream(ByteArray)
 			});
-			Type type3 = assembly.GetType("ICSharpCode.SharpZipLib.Zip.ZipEntry");
+			Type zipEntryType = assembly.GetType("ICSharpCode.SharpZipLib.Zip.ZipEntry");
 			for (;;)
 			{
-				object obj2 = type.InvokeMember("GetNextEntry", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, obj, null);
-				if (obj2 == null)
+				object zipEntry = zipInputStreamType.InvokeMember("GetNextEntry", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, zipInputStream, null);
+				if (zipEntry == null)
 				{
 					break;
 				}
-				bool flag = (bool)type3.GetProperty("IsFile").GetValue(obj2, null);
-				bool flag2 = (bool)type3.GetProperty("IsDirectory").GetValue(obj2, null);
-				string text = (string)type3.GetProperty("Name").GetValue(obj2, null);
-				if (!string.IsNullOrEmpty(text))
+				bool isFile = (bool)zipEntryType.GetProperty("IsFile").GetValue(zipEntry, null);
+				bool isDirectory = (bool)zipEntryType.GetProperty("IsDirectory").GetValue(zipEntry, null);
+				string name = (string)zipEntryType.GetProperty("Name").GetValue(zipEntry, null);
+				if (!string.IsNullOrEmpty(name))
 				{
-					text = Path.Combine(DestPath, text);
+					name = Path.Combine(DestPath, name);
 					try
                     {
-						if (flag2)
+						if (isDirectory)
                         {
-							if (Directory.Exists(text))
+							if (Directory.Exists(name))
 							{
 								// Going to the next entry here still advances the stream, because
 								// the loop starts with GetNextEntry.
 								continue;
 							}
-							Directory.CreateDirectory(text);
+							Directory.CreateDirectory(name);
                         }
-						else if (flag)
+						else if (isFile)
 						{
-							if (!File.Exists(text))
+							if (!File.Exists(name))
 							{
-								int num = 2048;
-								byte[] array = new byte[2048];
-								using (FileStream fileStream = File.Create(text))
+								int size = 2048;
+								byte[] buffer = new byte[size];
+								using (FileStream fileStream = File.Create(name))
 								{
 									do
 									{
-										Type type4 = type;
-										string name = "Read";
-										BindingFlags invokeAttr = BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod;
-										object obj3 = obj;
-										object[] args = new object[]
-										{
-											array,
-											0, // SrcOffset
-											array.Length // SrcLength
-										};
 										// Read returns 0 at the end of the current entry, which ends
 										// the loop. Writing that final 0-byte chunk does nothing.
-										num = (int)type4.InvokeMember(name, invokeAttr, null, obj3, args);
-										fileStream.Write(array, 0, num);
+										size = (int)zipInputStreamType.InvokeMember("Read", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, zipInputStream, new object[] { buffer, 0, buffer.Length });
+										fileStream.Write(buffer, 0, size);
 									}
-									while (num > 0);
+									while (size > 0);
 									fileStream.Close();
 								}
 							}
@@ -160,14 +149,14 @@ namespace MatlabCppMathLibrary
 					catch
 					{
 						// A file that failed part way would be skipped as existing on every later start.
-						if (flag && File.Exists(text))
+						if (isFile && File.Exists(name))
 						{
-							File.Delete(text);
+							File.Delete(name);
 						}
 					}
 				}
 			}
-			type.InvokeMember("Close", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, obj, null);
+			zipInputStreamType.InvokeMember("Close", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, zipInputStream, null);
 		}
 
 		public void Initialize()

@@ -58,7 +58,7 @@ namespace MatlabCppMathLibrary
 			{
 				// Only the 32-bit name is ever used, because Initialize throws in a 64-bit process
 				// before any file is written.
-				return Path.Combine(AssemblyDirectory, string.Format("bin\\win32\\cppmathlib{0}.dll", new object[] { Is64Bit ? "64" : "32" }));
+				return Path.Combine(AssemblyDirectory, string.Format("bin\\win32\\cppmathlib{0}.dll", Is64Bit ? "64" : "32"));
 			}
 		}
 
@@ -181,18 +181,15 @@ namespace MatlabCppMathLibrary
 				DateTime dateTime = new DateTime(2000, 1, 1);
 				// Build counts days from 2000-01-01 and revision counts 2-second steps. For
 				// example, revision 1800 adds 3600 seconds, so the time shows 01:00:00.
-				dateTime = dateTime.AddDays((double)build);
-				dateTime = dateTime.AddSeconds((double)(revision * 2));
-				string msg = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+				dateTime = dateTime.AddDays(build);
+				dateTime = dateTime.AddSeconds(revision * 2);
+				string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
 				Logger.LogInfo(string.Format("{0}, version {1} ({2} {3})",
-					new object[]
-					{
-						AssemblyTitle,
-						msg,
-						dateTime.ToLongDateString(),
-						dateTime.ToLongTimeString()
-					}));
+					AssemblyTitle,
+					version,
+					dateTime.ToLongDateString(),
+					dateTime.ToLongTimeString()));
 
 				Logger.LogInfo(string.Format("[Plugin.Initialize()] Is64Bit() = {0}", Is64Bit ? "true (64)" : "false (32)"));
 
@@ -304,13 +301,7 @@ namespace MatlabCppMathLibrary
 					catch (Exception ex)
                     {
 						Logger.LogError("[Plugin.ExpressionEvaluation()] " +
-							string.Format("{0}({1}) {2}", new object[]
-							{
-								root.Text,
-								root.ArgsCount,
-								ex.Message
-							}
-						));
+							string.Format("{0}({1}) {2}", root.Text, root.ArgsCount, ex.Message));
 					}
 
 					// Returns false when the call throws, so the term stays unevaluated by this
@@ -369,13 +360,7 @@ namespace MatlabCppMathLibrary
 					catch (Exception ex)
 					{
 						Logger.LogError("[Plugin.NumericEvaluation()] " +
-							string.Format("{0}({1}) {2}", new object[]
-							{
-								value.Text,
-								value.ArgsCount,
-								ex.Message
-							}
-						));
+							string.Format("{0}({1}) {2}", value.Text, value.ArgsCount, ex.Message));
 					}
 
 					Directory.SetCurrentDirectory(workingDirectory);

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics.SymbolStore;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace MatlabCppMathLibrary
 {
@@ -17,9 +15,9 @@ namespace MatlabCppMathLibrary
 		{
 			// CodeBase gives the assembly's load location as a URI, and LocalPath turns it into a
 			// file system path.
-			string text = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
+			string path = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
 
-			return Path.GetDirectoryName(text);
+			return Path.GetDirectoryName(path);
 		}
 
 		private static bool CanWrite(string path)
@@ -40,13 +38,11 @@ namespace MatlabCppMathLibrary
 				using (StreamWriter streamWriter = File.AppendText(LogFile))
                 {
 					// Date and time use the current culture's short date and long time formats.
-					streamWriter.Write(string.Format("{0} {1} [INFO ] {2}{3}", new object[]
-					{
+					streamWriter.Write(string.Format("{0} {1} [INFO ] {2}{3}",
 						DateTime.Now.ToShortDateString(),
 						DateTime.Now.ToLongTimeString(),
 						text,
-						Environment.NewLine
-					}));
+						Environment.NewLine));
                 }
             }
 			catch
@@ -65,13 +61,11 @@ namespace MatlabCppMathLibrary
             {
 				using (StreamWriter streamWriter = File.AppendText(LogFile))
                 {
-					streamWriter.Write(string.Format("{0} {1} [ERROR] {2}{3}", new object[]
-					{
+					streamWriter.Write(string.Format("{0} {1} [ERROR] {2}{3}",
 						DateTime.Now.ToShortDateString(),
 						DateTime.Now.ToLongTimeString(),
 						text,
-						Environment.NewLine
-					}));
+						Environment.NewLine));
                 }
             }
 			catch

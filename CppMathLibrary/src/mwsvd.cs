@@ -11,9 +11,7 @@ namespace CppMathLibrary {
         /// </summary>
         public static int[] Arguments = { 1 };
 
-        void afs() { }
         public virtual SMath.Manager.Term Info { get { return info; } }
-        void aft() { }
 
         public mwsvd(int childCount) {
             // childCount is passed through unchecked as the term's argument count.

@@ -142,7 +142,6 @@ namespace MatlabCppMathLibrary
 								FileStream.Write(data, 0, size);
 							}
 							while (size > 0);
-							FileStream.Close();
 						}
 					}
 				}

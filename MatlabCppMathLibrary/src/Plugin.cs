@@ -140,7 +140,6 @@ namespace MatlabCppMathLibrary
 										fileStream.Write(buffer, 0, size);
 									}
 									while (size > 0);
-									fileStream.Close();
 								}
 							}
                         }
